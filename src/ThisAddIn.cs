@@ -466,7 +466,7 @@ namespace MelvaTix.WordAddIn
             if (blocks == null) { blocks = blockIndex.Read(document); }
             // Only blocks whose model changed since the last calculation are counted. With none,
             // there is no prompt.
-            int changed = blocks.Count(b => b.Status.Condition == BlockCondition.ChangedModel);
+            int changed = blocks.Count(b => b.Status.Condition == BlockCondition.Stale);
             if (changed == 0)
             {
 
@@ -478,7 +478,7 @@ namespace MelvaTix.WordAddIn
             staleBlocksAskedFor.Add(path);
             if (StaleBlocksPrompt.Ask(OwnerWindow(), Path.GetFileName(path), changed))
             {
-                UpdateBlocks(document, b => b.Status.Condition == BlockCondition.ChangedModel);
+                UpdateBlocks(document, b => b.Status.Condition == BlockCondition.Stale);
             }
             return LaunchLook.Considered;
         }
@@ -550,7 +550,7 @@ namespace MelvaTix.WordAddIn
                 yield return new BlockRow
                 {
                     ModelName = named ? Strings.CopyOfBlock(model) : Strings.UnknownBlock,
-                    Condition = BlockCondition.BlockMissing,
+                    Condition = BlockCondition.Orphaned,
                     Detail = copy ? Strings.OrphanCopyDetail : Strings.OrphanControlDetail,
                     IsOrphan = true
                 };
@@ -562,7 +562,7 @@ namespace MelvaTix.WordAddIn
                 yield return new BlockRow
                 {
                     ModelName = string.IsNullOrEmpty(model) ? Strings.UnknownBlock : Path.GetFileName(model),
-                    Condition = BlockCondition.BlockMissing,
+                    Condition = BlockCondition.Orphaned,
                     Detail = Strings.OrphanRecordDetail,
                     IsOrphan = true
                 };
@@ -600,7 +600,7 @@ namespace MelvaTix.WordAddIn
 
         private void OnUpdateAllRequested(object sender, BlockCommandEventArgs e)
         {
-            UpdateBlocks(ActiveDocument(), b => b.Status.Condition == BlockCondition.ChangedModel);
+            UpdateBlocks(ActiveDocument(), b => b.Status.Condition == BlockCondition.Stale);
         }
 
         private void UpdateBlocks(Microsoft.Office.Interop.Word.Document document, Func<DocumentBlock, bool> selector)
@@ -1085,10 +1085,40 @@ namespace MelvaTix.WordAddIn
             public string EngineVersion { get; set; }
         }
 
+        private Microsoft.Office.Tools.CustomTaskPane taskPane;
+
+        private void ThisAddIn_Startup(object sender, EventArgs e)
+        {
+            // The language comes first, so the pane is made with Word's UI text.
+            ApplyWordUILanguage();
+
+            Pane = new CalculationsPane();
+            Pane.ModelsDropped += OnModelsDropped;
+            Pane.UpdateRequested += OnUpdateRequested;
+            Pane.UpdateAllRequested += OnUpdateAllRequested;
+            Pane.EditRequested += OnEditRequested;
+            Pane.DeleteRequested += OnDeleteRequested;
+            Pane.UnlinkRequested += OnUnlinkRequested;
+            Pane.MoveUpRequested += OnMoveUpRequested;
+            Pane.MoveDownRequested += OnMoveDownRequested;
+
+            taskPane = CustomTaskPanes.Add(Pane, Strings.PaneTitle);
+            taskPane.Width = Pane.PreferredWidth;
+            taskPane.VisibleChanged += OnPaneVisibleChanged;
+
+            Application.DocumentOpen += OnDocumentOpened;
+            Application.WindowActivate += OnWindowActivated;
+
+            // A document open at launch raised no DocumentOpen here, so the timer considers it.
+            launchCheck = new System.Windows.Forms.Timer { Interval = 1000 };
+            launchCheck.Tick += OnLaunchCheck;
+            launchCheck.Start();
+        }
+
         private void ThisAddIn_Shutdown(object sender, EventArgs e)
         {
 
-            StopLaunchCheck();
+            TearDownPane();
         }
 
         private void OnWindowActivated(Microsoft.Office.Interop.Word.Document doc, Microsoft.Office.Interop.Word.Window window)

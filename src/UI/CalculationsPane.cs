@@ -74,8 +74,13 @@ namespace MelvaTix.WordAddIn.UI
         private readonly ToolStripButton editButton;
         private readonly ToolStripButton deleteButton;
         private readonly ToolStripButton unlinkButton;
+        private readonly ToolStripButton moveUpButton;
+        private readonly ToolStripButton moveDownButton;
 
         private const int IconSize = 24;
+
+        // Mono's Windows Forms has no Control.DeviceDpi; the screen's DPI stands in for it.
+        private new int DeviceDpi { get { using (Graphics screen = Graphics.FromHwnd(IntPtr.Zero)) { return (int)screen.DpiX; } } }
 
         public event EventHandler<ModelsDroppedEventArgs> ModelsDropped;
 
@@ -147,6 +152,12 @@ namespace MelvaTix.WordAddIn.UI
                 (s, e) => Raise(UpdateRequested, SelectedBlockId));
             AddCommandButton(toolbar, "updateall", iconSize, Strings.UpdateAllButton, Strings.UpdateAllToolTip,
                 (s, e) => Raise(UpdateAllRequested, null));
+            moveUpButton = AddCommandButton(toolbar, "moveup", iconSize, Strings.MoveUpButton, Strings.ReorderingUnavailableToolTip,
+                (s, e) => Raise(MoveUpRequested, SelectedBlockId));
+            moveDownButton = AddCommandButton(toolbar, "movedown", iconSize, Strings.MoveDownButton, Strings.ReorderingUnavailableToolTip,
+                (s, e) => Raise(MoveDownRequested, SelectedBlockId));
+            // Without icons the eight buttons' texts outgrow a narrow pane, so they wrap onto more rows.
+            toolbar.LayoutStyle = ToolStripLayoutStyle.Flow;
 
             blockList = new ListView
             {
@@ -460,6 +471,10 @@ namespace MelvaTix.WordAddIn.UI
             editButton.Enabled = haveSelection;
             deleteButton.Enabled = haveSelection;
             unlinkButton.Enabled = haveSelection;
+            moveUpButton.Enabled = haveSelection;
+            moveDownButton.Enabled = haveSelection;
+            moveUpButton.ToolTipText = haveSelection ? Strings.MoveUpButton : Strings.ReorderingUnavailableToolTip;
+            moveDownButton.ToolTipText = haveSelection ? Strings.MoveDownButton : Strings.ReorderingUnavailableToolTip;
         }
 
         /// <summary>Replaces the listed blocks with the given rows.</summary>
