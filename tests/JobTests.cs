@@ -207,7 +207,7 @@ public class JobTests : IClassFixture<WordHost>
         File.WriteAllText(editor, "#!/bin/sh\nif [ \"$1\" = /batch ]; then exec mono \"" + TestEngine.Program
             + "\" \"$@\"; fi\nprintf '\\nedited by hand' >> \"$1\"\n");
         System.Diagnostics.Process.Start("chmod", "+x \"" + editor + "\"").WaitForExit();
-        Registry.CurrentUser.CreateSubKey(@"Software\MelvaTix\Engines\Frame").SetValue("Path", editor);
+        using (RegistryKey engine = Registry.CurrentUser.CreateSubKey(@"Software\MelvaTix\Engines\Frame")) { engine.SetValue("Path", editor); }
 
         Assert.Empty(Answer(DialogResult.OK, () => Command(0, Strings.EditButton)));
 

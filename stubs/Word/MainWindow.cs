@@ -22,7 +22,7 @@ namespace StandInWord
         private readonly RichTextBox view = new RichTextBox { Dock = DockStyle.Fill, ReadOnly = true, HideSelection = false, BackColor = Color.White };
         private readonly Label status = new Label { Dock = DockStyle.Bottom, Height = 20 };
         private readonly ToolStripMenuItem undo = new ToolStripMenuItem("Undo");
-        private readonly ToolTip tips = new ToolTip();
+        private readonly ToolTip tips = new ToolTip { ShowAlways = true };
         private readonly Dictionary<string, Control> ribbonControls = new Dictionary<string, Control>();
         private readonly Dictionary<CustomTaskPane, Panel> panes = new Dictionary<CustomTaskPane, Panel>();
         private object ribbon;
@@ -55,6 +55,8 @@ namespace StandInWord
             Controls.Add(ribbonBar);
             Controls.Add(menu);
             view.SelectionChanged += OnCaretMoved;
+            // Mono keeps no formatting set before the window shows, so the marks are made again then.
+            Shown += (s, e) => Repaint();
             Activated += (s, e) => { if (shown != null) { app.Activate(shown); } };
             FormClosed += (s, e) => { if (addIn != null) { addIn.Unload(); } };
             ShowDocument();
@@ -223,12 +225,15 @@ namespace StandInWord
             view.Text = shown == null ? "" : shown.Content.Text.Replace('\r', '\n');
             view.SelectAll();
             view.SelectionBackColor = view.BackColor;
+            view.SelectionColor = view.ForeColor;
             if (shown != null)
             {
                 foreach (Word.ContentControl control in shown.ContentControls)
                 {
                     view.Select(control.Range.Start, control.Range.End - control.Range.Start);
+                    // Mono draws no selection back colour, so the text colour marks the block too.
                     view.SelectionBackColor = Color.LightSkyBlue;
+                    view.SelectionColor = Color.MediumBlue;
                 }
                 Word.Range caret = app.Selection.Range;
                 view.Select(caret.Start, caret.End - caret.Start);
