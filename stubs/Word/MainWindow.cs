@@ -222,25 +222,32 @@ namespace StandInWord
         {
             Text = shown == null ? "Word" : shown.Name + " - Word";
             painting = true;
-            view.Text = shown == null ? "" : shown.Content.Text.Replace('\r', '\n');
-            view.SelectAll();
-            view.SelectionBackColor = view.BackColor;
-            view.SelectionColor = view.ForeColor;
+            view.Clear();
             if (shown != null)
             {
+                // Appended piece by piece, blocks in alternating colours: Mono keeps colours only this way.
+                string text = shown.Content.Text.Replace('\r', '\n');
+                int at = 0, count = 0;
                 foreach (Word.ContentControl control in shown.ContentControls)
                 {
-                    view.Select(control.Range.Start, control.Range.End - control.Range.Start);
-                    // Mono draws no selection back colour, so the text colour marks the block too.
-                    view.SelectionBackColor = Color.LightSkyBlue;
-                    view.SelectionColor = Color.MediumBlue;
+                    Append(text.Substring(at, control.Range.Start - at), view.ForeColor);
+                    Append(text.Substring(control.Range.Start, control.Range.End - control.Range.Start), count++ % 2 == 0 ? Color.MediumBlue : Color.DarkGreen);
+                    at = control.Range.End;
                 }
+                Append(text.Substring(at), view.ForeColor);
                 Word.Range caret = app.Selection.Range;
                 view.Select(caret.Start, caret.End - caret.Start);
             }
             painting = false;
             ShowUndo();
             ShowTitle();
+        }
+
+        private void Append(string text, Color colour)
+        {
+            view.SelectionStart = view.TextLength;
+            view.SelectionColor = colour;
+            view.AppendText(text);
         }
 
         private void OnCaretMoved(object sender, EventArgs e)
