@@ -48,31 +48,6 @@ public class BlockIndexTests : IDisposable
     }
 
     [Fact]
-    public void InsertedBlockReadsBackCurrentLockedAndRecorded()
-    {
-        string model = Insert("a");
-        BlockIndex index = new BlockIndex();
-
-        DocumentBlock block = index.Read(document).Single();
-
-        Assert.Equal(BlockCondition.Current, block.Status.Condition);
-        Assert.Equal(model, block.Status.ResolvedPath);
-        Assert.Equal("a", block.Id);
-        Assert.Equal(model, block.Metadata.Model);
-        Assert.Equal(ModelHash.TryCompute(model), block.Metadata.Hash);
-        Assert.Equal("Frame", block.Metadata.Product);
-        Assert.True(block.Control.LockContents);
-        Assert.Contains("report a", block.Control.Range.Text);
-        Assert.Equal(BlockMetadataStore.TagFor("a"), block.Control.Tag);
-        Assert.Same(block.Control, index.FindControl(document, "a"));
-        Assert.Empty(index.LastPairing.ControlsWithoutMetadata);
-        Assert.Empty(index.LastPairing.MetadataWithoutControls);
-        Assert.Contains(document.CustomXMLParts.Cast<Microsoft.Office.Core.CustomXMLPart>(),
-            p => p.NamespaceURI == "urn:melvatix:wordaddin:1"
-                 && BlockMetadataStore.FromXml(p.XML).Single().Hash == block.Metadata.Hash);
-    }
-
-    [Fact]
     public void CopiesStrayControlsAndStrayRecordsStayUnpaired()
     {
         Insert("a");

@@ -37,7 +37,10 @@ public sealed class WordHost : IDisposable
     public void Dispose() { Window.Dispose(); }
 }
 
-/// <summary>One test a job of JOBS.md, through the add-in as the stand-in Word joins it.</summary>
+/// <summary>
+/// One test for each job the add-in offers: load, ribbon, About, insert, block list, update, update all,
+/// edit, delete, unlink, move and the out-of-date prompt, through the add-in as the stand-in Word joins it.
+/// </summary>
 public class JobTests : IClassFixture<WordHost>
 {
     private readonly WordHost host;

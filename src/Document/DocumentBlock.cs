@@ -79,14 +79,18 @@ namespace MelvaTix.WordAddIn.Document
                 }
                 blocks.Add(new DocumentBlock
                 {
-                    Pair = new PairedBlock { Id = id, Metadata = record },
+                    Pair = new PairedBlock
+                    {
+                        Id = id,
+                        Metadata = record
+                    },
                     Control = control,
                     Status = StatusOf(record, documentPath)
                 });
             }
             foreach (BlockMetadata record in records)
             {
-                if (!paired.Contains(record.Id)) pairing.MetadataWithoutControls.Add(record);
+                if (!paired.Contains(record.Id)) { pairing.MetadataWithoutControls.Add(record); }
             }
             return blocks;
         }
@@ -101,7 +105,7 @@ namespace MelvaTix.WordAddIn.Document
             List<ContentControl> controls = new List<ContentControl>();
             foreach (ContentControl control in document.ContentControls)
             {
-                if (BlockMetadataStore.IdFromTag(control.Tag) != null) controls.Add(control);
+                if (BlockMetadataStore.IdFromTag(control.Tag) != null) { controls.Add(control); }
             }
             return controls.OrderBy(c => c.Range.Start).ToList();
         }
@@ -117,7 +121,7 @@ namespace MelvaTix.WordAddIn.Document
             }
 
             string path = record.Model;
-            if (!File.Exists(path)) path = ModelPath.Resolve(documentPath, record.RelativeModel);
+            if (!File.Exists(path)) { path = ModelPath.Resolve(documentPath, record.RelativeModel); }
             if (path == null || !File.Exists(path))
             {
                 return new BlockStatus
@@ -128,7 +132,7 @@ namespace MelvaTix.WordAddIn.Document
             }
 
             string hash = ModelHash.TryCompute(path);
-            if (hash == null) return Broken(path);
+            if (hash == null) { return Broken(path); }
             return new BlockStatus
             {
                 Condition = string.Equals(hash, record.Hash, StringComparison.OrdinalIgnoreCase)

@@ -35,12 +35,19 @@ namespace MelvaTix.WordAddIn.Engine
                 {
                     outcome.Incapable.Add(new IncapableCalculation
                     {
-                        Request = request, Product = product, Version = version, Minimum = EngineLocator.Minimum
+                        Request = request,
+                        Product = product,
+                        Version = version,
+                        Minimum = EngineLocator.Minimum
                     });
                     continue;
                 }
                 List<CalculationRequest> group;
-                if (!byProgram.TryGetValue(program, out group)) { byProgram[program] = group = new List<CalculationRequest>(); }
+                if (!byProgram.TryGetValue(program, out group))
+                {
+                    group = new List<CalculationRequest>();
+                    byProgram[program] = group;
+                }
                 group.Add(request);
             }
 
@@ -66,7 +73,11 @@ namespace MelvaTix.WordAddIn.Engine
             new XElement("request", requests.Select(r =>
                 new XElement("model", new XAttribute("id", r.Id), new XAttribute("path", r.ModelPath)))).Save(requestFile);
 
-            CalculatedRun run = new CalculatedRun { Requests = requests, Run = new BatchRunOutcome { OutDir = outDir } };
+            CalculatedRun run = new CalculatedRun
+            {
+                Requests = requests,
+                Run = new BatchRunOutcome { OutDir = outDir }
+            };
             ProcessStartInfo start = new ProcessStartInfo(program, "/batch \"" + requestFile + "\" /out \"" + outDir + "\"");
             start.UseShellExecute = false;
             start.CreateNoWindow = true;
@@ -90,17 +101,9 @@ namespace MelvaTix.WordAddIn.Engine
                 return run;
             }
 
-            string resultFile = Path.Combine(outDir, "result.xml");
-            if (File.Exists(resultFile))
-            {
-                try { run.Run.Result = ReadResult(resultFile); }
-                catch (Exception) { run.Failure = "The engine's result could not be read."; }
-            }
-            else
-            {
-                run.Failure = "The engine wrote no result.";
-            }
-            if (exitCode != 0) { run.Failure = "The engine stopped with exit code " + exitCode + "."; }
+            try { run.Run.Result = ReadResult(Path.Combine(outDir, "result.xml")); }
+            catch (Exception) { }
+            if (run.Run.Result == null || exitCode != 0) { run.Failure = Strings.CalculationFailed; }
             return run;
         }
 

@@ -32,8 +32,13 @@ namespace MelvaTix.WordAddIn.UI
                 lines.Controls.Add(Line("    " + name + ": " + StateOf(engine)));
             }
 
-            Button close = new Button { Text = Strings.AboutClose, DialogResult = DialogResult.OK, AutoSize = true };
-            close.Margin = new Padding(3, 12, 3, 3);
+            Button close = new Button
+            {
+                Text = Strings.AboutClose,
+                DialogResult = DialogResult.OK,
+                AutoSize = true,
+                Margin = new Padding(3, 12, 3, 3)
+            };
             lines.Controls.Add(close);
             AcceptButton = close;
             CancelButton = close;
@@ -42,7 +47,11 @@ namespace MelvaTix.WordAddIn.UI
 
         private static Label Line(string text)
         {
-            return new Label { Text = text, AutoSize = true };
+            return new Label
+            {
+                Text = text,
+                AutoSize = true
+            };
         }
 
         private static string StateOf(EngineAvailability engine)

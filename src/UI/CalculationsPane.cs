@@ -126,7 +126,7 @@ namespace MelvaTix.WordAddIn.UI
 
         public CalculationsPane()
         {
-            // Sizes are scaled by the control's DPI, so icons and strips keep their proportions on
+            // Sizes are scaled by the screen's DPI, so icons and strips keep their proportions on
             // high-DPI screens.
             int iconSize = PaneTheme.Scale(DeviceDpi, IconSize);
             // Every image passed through Track is disposed with the pane.

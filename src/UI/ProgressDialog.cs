@@ -26,9 +26,25 @@ namespace MelvaTix.WordAddIn.UI
             ShowInTaskbar = false;
             ClientSize = new Size(360, 110);
 
-            message = new Label { Text = text, Location = new Point(12, 14), Size = new Size(336, 20), AutoEllipsis = true };
-            ProgressBar bar = new ProgressBar { Style = ProgressBarStyle.Marquee, Location = new Point(12, 40), Size = new Size(336, 18) };
-            stopButton = new Button { Text = Strings.CancelButton, Location = new Point(260, 72), Size = new Size(88, 26) };
+            message = new Label
+            {
+                Text = text,
+                Location = new Point(12, 14),
+                Size = new Size(336, 20),
+                AutoEllipsis = true
+            };
+            ProgressBar bar = new ProgressBar
+            {
+                Style = ProgressBarStyle.Marquee,
+                Location = new Point(12, 40),
+                Size = new Size(336, 18)
+            };
+            stopButton = new Button
+            {
+                Text = Strings.CancelButton,
+                Location = new Point(260, 72),
+                Size = new Size(88, 26)
+            };
             stopButton.Click += (s, e) => Stop();
             Controls.Add(message);
             Controls.Add(bar);

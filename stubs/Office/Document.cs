@@ -167,7 +167,7 @@ namespace Microsoft.Office.Interop.Word
         {
             Text = snapshot.Text;
             Controls.Clear();
-            foreach (var c in snapshot.Controls)
+            foreach ((ContentControl Control, int From, int To, string Tag, string Title, bool Locked) c in snapshot.Controls)
             {
                 c.Control.Doc = this;
                 c.Control.From = c.From;
@@ -189,7 +189,8 @@ namespace Microsoft.Office.Interop.Word
 
         internal void OnChanged()
         {
-            Changed?.Invoke(this, EventArgs.Empty);
+            EventHandler handler = Changed;
+            if (handler != null) { handler(this, EventArgs.Empty); }
         }
 
         // True when [from, to) lies wholly inside [s, e); an empty control on either edge is not inside.
@@ -265,7 +266,6 @@ namespace Microsoft.Office.Interop.Word
         public string Text
         {
             get { return doc.Text.Substring(Start, End - Start); }
-            set { Replace(value); }
         }
 
         public ContentControl ParentContentControl
@@ -287,8 +287,7 @@ namespace Microsoft.Office.Interop.Word
 
         public void Collapse(ref object direction)
         {
-            bool toEnd = direction != Type.Missing && Convert.ToInt32(direction) == (int)WdCollapseDirection.wdCollapseEnd;
-            int p = toEnd ? End : Start;
+            int p = Start;
             SetRange(p, p);
         }
 

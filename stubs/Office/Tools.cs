@@ -61,12 +61,14 @@ namespace Microsoft.Office.Tools.Word
 
         internal void Added(CustomTaskPane pane)
         {
-            TaskPaneAdded?.Invoke(pane);
+            Action<CustomTaskPane> handler = TaskPaneAdded;
+            if (handler != null) { handler(pane); }
         }
 
         internal void Removed(CustomTaskPane pane)
         {
-            TaskPaneRemoved?.Invoke(pane);
+            Action<CustomTaskPane> handler = TaskPaneRemoved;
+            if (handler != null) { handler(pane); }
         }
     }
 }
@@ -134,12 +136,14 @@ namespace Microsoft.Office.Tools
 
         protected virtual void OnStartup()
         {
-            Startup?.Invoke(this, EventArgs.Empty);
+            EventHandler handler = Startup;
+            if (handler != null) { handler(this, EventArgs.Empty); }
         }
 
         protected virtual void OnShutdown()
         {
-            Shutdown?.Invoke(this, EventArgs.Empty);
+            EventHandler handler = Shutdown;
+            if (handler != null) { handler(this, EventArgs.Empty); }
         }
 
         protected void BeginInit()
@@ -184,7 +188,8 @@ namespace Microsoft.Office.Tools
             {
                 if (visible == value) { return; }
                 visible = value;
-                VisibleChanged?.Invoke(this, EventArgs.Empty);
+                EventHandler handler = VisibleChanged;
+                if (handler != null) { handler(this, EventArgs.Empty); }
             }
         }
     }

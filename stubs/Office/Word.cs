@@ -7,11 +7,11 @@ using Microsoft.Office.Core;
 
 namespace Microsoft.Office.Interop.Word
 {
-    public enum WdCompatibilityMode { wdWord2003 = 11, wdWord2007 = 12, wdWord2010 = 14, wdWord2013 = 15 }
-    public enum WdCollapseDirection { wdCollapseEnd = 0, wdCollapseStart = 1 }
+    public enum WdCompatibilityMode { wdWord2007 = 12, wdWord2013 = 15 }
+    public enum WdCollapseDirection { wdCollapseStart = 1 }
     public enum WdContentControlType { wdContentControlRichText = 0 }
     public enum WdUnits { wdCharacter = 1 }
-    public enum WdMovementType { wdMove = 0, wdExtend = 1 }
+    public enum WdMovementType { wdMove = 0 }
 
     public delegate void ApplicationEvents4_DocumentOpenEventHandler(Document Doc);
     public delegate void ApplicationEvents4_WindowActivateEventHandler(Document Doc, Window Wn);
@@ -56,7 +56,8 @@ namespace Microsoft.Office.Interop.Word
         public void Activate(Document doc)
         {
             Active = doc;
-            WindowActivate?.Invoke(doc, doc.Window);
+            ApplicationEvents4_WindowActivateEventHandler handler = WindowActivate;
+            if (handler != null) { handler(doc, doc.Window); }
         }
 
         internal void Opened(Document doc)
@@ -67,7 +68,8 @@ namespace Microsoft.Office.Interop.Word
 
         internal void RaiseDocumentOpen(Document doc)
         {
-            DocumentOpen?.Invoke(doc);
+            ApplicationEvents4_DocumentOpenEventHandler handler = DocumentOpen;
+            if (handler != null) { handler(doc); }
         }
     }
 
@@ -131,11 +133,9 @@ namespace Microsoft.Office.Interop.Word
 
         public int MoveRight(ref object Unit, ref object Count, ref object Extend)
         {
-            int count = Count == Type.Missing ? 1 : Convert.ToInt32(Count);
-            bool extend = Extend != Type.Missing && Convert.ToInt32(Extend) == (int)WdMovementType.wdExtend;
-            int to = Math.Min(Caret.End + count, doc.Text.Length);
+            int to = Math.Min(Caret.End + Convert.ToInt32(Count), doc.Text.Length);
             int moved = to - Caret.End;
-            Caret.SetRange(extend ? Caret.Start : to, to);
+            Caret.SetRange(to, to);
             return moved;
         }
     }
@@ -239,11 +239,6 @@ namespace Microsoft.Office.Interop.Word
         internal ContentControls(Document doc)
         {
             this.doc = doc;
-        }
-
-        public int Count
-        {
-            get { return doc.Controls.Count; }
         }
 
         public ContentControl Add(WdContentControlType type, ref object range)
