@@ -287,8 +287,7 @@ namespace Microsoft.Office.Interop.Word
 
         public void Collapse(ref object direction)
         {
-            int p = Start;
-            SetRange(p, p);
+            SetRange(Start, Start);
         }
 
         public int Delete(ref object unit, ref object count)
