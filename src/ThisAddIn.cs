@@ -78,7 +78,7 @@ namespace MelvaTix.WordAddIn
         {
             try
             {
-                int language = Application.LanguageSettings[MsoAppLanguageID.msoLanguageIDUI];
+                int language = Application.LanguageSettings.get_LanguageID(MsoAppLanguageID.msoLanguageIDUI);
                 if (language <= 0) { return; }
 
                 CultureInfo culture = CultureInfo.GetCultureInfo(language);
@@ -891,15 +891,17 @@ namespace MelvaTix.WordAddIn
 
                 Range cutting = moving.Range;
                 // The span is copied into a separate Range before cutting, so that the cut does
-                // not act on the control's live range object.
-                cutting.SetRange(moving.Range.Start, moving.Range.End);
+                // not act on the control's live range object. It takes in the control's start and
+                // end marks, one position on each side of its contents, so the control moves too.
+                cutting.SetRange(moving.Range.Start - 1, moving.Range.End + 1);
 
                 cutting.Cut();
                 removed = true;
 
                 Range place = beside.Range;
-                // Moving up pastes before the neighbouring block, and moving down pastes after it.
-                int anchor = direction < 0 ? beside.Range.Start : beside.Range.End;
+                // Moving up pastes before the neighbouring block, and moving down pastes after it,
+                // outside its marks.
+                int anchor = direction < 0 ? beside.Range.Start - 1 : beside.Range.End + 1;
                 place.SetRange(anchor, anchor);
                 place.Paste();
                 placed = true;

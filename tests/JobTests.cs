@@ -60,7 +60,7 @@ public class JobTests : IClassFixture<WordHost>
         Assert.Same(host.AddIn.Pane, pane.Control);
         Assert.Equal(Strings.PaneTitle, pane.Title);
         Assert.Equal(host.AddIn.Pane.PreferredWidth, pane.Width);
-        Assert.Equal(CultureInfo.GetCultureInfo(host.App.LanguageSettings[MsoAppLanguageID.msoLanguageIDUI]),
+        Assert.Equal(CultureInfo.GetCultureInfo(host.App.LanguageSettings.get_LanguageID(MsoAppLanguageID.msoLanguageIDUI)),
             CultureInfo.DefaultThreadCurrentUICulture);
         Assert.Equal(Strings.ProductName, host.Window.RibbonControl("MelvaTixTab").Text);
     }
@@ -111,7 +111,7 @@ public class JobTests : IClassFixture<WordHost>
         Assert.Equal(new[] { "frame.mdl", "column.mdl" }, controls.Select(c => c.Title));
         Assert.All(controls, c => Assert.True(c.LockContents));
         Assert.Contains("span 6 m", controls[0].Range.Text);
-        Assert.Equal(controls[1].Range.End, host.App.Selection.Range.Start);
+        Assert.Equal(controls[1].Range.End + 1, host.App.Selection.Range.Start);
         IList<BlockMetadata> records = new Inserter().Load(document);
         Assert.Equal(controls.Select(c => BlockMetadataStore.IdFromTag(c.Tag)), records.Select(r => r.Id));
         Assert.Equal(ModelHash.TryCompute(frame), records[0].Hash);
@@ -253,6 +253,7 @@ public class JobTests : IClassFixture<WordHost>
 
         Assert.Empty(Answer(DialogResult.OK, () => Command(1, Strings.MoveUpButton)));
         Assert.Equal(new[] { "lower.mdl", "upper.mdl" }, document.ContentControls.Select(c => c.Title));
+        Assert.All(document.ContentControls, c => Assert.Contains("Model " + c.Title, c.Range.Text));
         Assert.All(document.ContentControls, c => Assert.True(c.LockContents));
         Assert.Equal(Strings.UndoMoveBlock, document.LastUndoName);
 

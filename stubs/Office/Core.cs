@@ -29,9 +29,10 @@ namespace Microsoft.Office.Core
 
     public class LanguageSettings
     {
-        public int this[MsoAppLanguageID id]
+        // Word's parameterised LanguageID property, read through its accessor.
+        public int get_LanguageID(MsoAppLanguageID Id)
         {
-            get { return CultureInfo.CurrentUICulture.LCID; }
+            return CultureInfo.CurrentUICulture.LCID;
         }
     }
 

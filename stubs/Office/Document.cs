@@ -30,6 +30,8 @@ namespace Microsoft.Office.Interop.Word
         private string file;
         private readonly List<WeakReference<Range>> ranges = new List<WeakReference<Range>>();
         private readonly Stack<Snapshot> undo = new Stack<Snapshot>();
+        // A control spans [From, To): its start mark, its contents, its end mark.
+        internal const string StartMark = "[", EndMark = "]";
         internal string Text = "";
         internal readonly List<ContentControl> Controls = new List<ContentControl>();
         internal readonly Selection Selection;
@@ -199,7 +201,7 @@ namespace Microsoft.Office.Interop.Word
             return s <= from && to <= e && from < e && to > s;
         }
 
-        // Replaces the text [s, e) with value. Owner: the control whose contents range makes the edit; it then spans the new text.
+        // Replaces the text [s, e) with value. Owner: the control whose contents range makes the edit; its contents are then the new text.
         internal void Replace(int s, int e, string value, ContentControl owner)
         {
             foreach (ContentControl c in Controls)
@@ -214,7 +216,7 @@ namespace Microsoft.Office.Interop.Word
             int n = value.Length;
             foreach (ContentControl c in Controls)
             {
-                if (c == owner) { c.To = s + n; }
+                if (c == owner) { c.To = s + n + 1; }
                 else { Shift(ref c.From, ref c.To, s, e, n); }
             }
             ranges.RemoveAll(w => !w.TryGetTarget(out Range unused));
@@ -255,12 +257,12 @@ namespace Microsoft.Office.Interop.Word
 
         public int Start
         {
-            get { return owner == null ? From : owner.Live.From; }
+            get { return owner == null ? From : owner.Live.From + 1; }
         }
 
         public int End
         {
-            get { return owner == null ? To : owner.Live.To; }
+            get { return owner == null ? To : owner.Live.To - 1; }
         }
 
         public string Text
@@ -273,7 +275,7 @@ namespace Microsoft.Office.Interop.Word
             get
             {
                 int s = Start, e = End;
-                return doc.Controls.Where(c => c.From < s && e < c.To || c.From == c.To && c.From == s && s == e)
+                return doc.Controls.Where(c => c.From < s && e < c.To)
                     .OrderBy(c => c.To - c.From).FirstOrDefault();
             }
         }

@@ -202,7 +202,7 @@ namespace Microsoft.Office.Interop.Word
 
         public Range Range
         {
-            get { return new Range(Live.Doc, From, To, this); }
+            get { return new Range(Live.Doc, From + 1, To - 1, this); }
         }
 
         public string Tag
@@ -228,6 +228,11 @@ namespace Microsoft.Office.Interop.Word
             if (DeleteContents && Live.Locked) { throw new InvalidOperationException("The contents of this content control are locked."); }
             Live.Doc.Controls.Remove(this);
             if (DeleteContents) { Doc.Replace(From, To, "", null); }
+            else
+            {
+                Doc.Replace(To - 1, To, "", null);
+                Doc.Replace(From, From + 1, "", null);
+            }
             Doc.OnChanged();
         }
     }
@@ -244,7 +249,11 @@ namespace Microsoft.Office.Interop.Word
         public ContentControl Add(WdContentControlType type, ref object range)
         {
             Range wrapped = (Range)range;
-            ContentControl control = new ContentControl(doc, wrapped.Start, wrapped.End);
+            int start = wrapped.Start, end = wrapped.End;
+            // As in Word, the control's own start and end marks take a position each around its contents.
+            doc.Replace(end, end, Document.EndMark, null);
+            doc.Replace(start, start, Document.StartMark, null);
+            ContentControl control = new ContentControl(doc, start, end + 2);
             doc.Controls.Add(control);
             doc.OnChanged();
             return control;
