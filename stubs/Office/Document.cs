@@ -195,10 +195,10 @@ namespace Microsoft.Office.Interop.Word
             if (handler != null) { handler(this, EventArgs.Empty); }
         }
 
-        // True when [from, to) lies wholly inside [s, e); an empty control on either edge is not inside.
+        // True when [from, to) lies wholly inside [s, e).
         internal static bool Inside(int from, int to, int s, int e)
         {
-            return s <= from && to <= e && from < e && to > s;
+            return s <= from && to <= e;
         }
 
         // Replaces the text [s, e) with value. Owner: the control whose contents range makes the edit; its contents are then the new text.
