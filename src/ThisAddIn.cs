@@ -325,7 +325,7 @@ namespace MelvaTix.WordAddIn
                 if (run.Failure != null)
                 {
 
-                    result.Problems.Add(Naming(run));
+                    result.Problems.Add(DescribeFailure(run));
                     continue;
                 }
 
@@ -363,7 +363,7 @@ namespace MelvaTix.WordAddIn
             return result;
         }
 
-        private static string Naming(CalculatedRun run)
+        private static string DescribeFailure(CalculatedRun run)
         {
             List<string> names = new List<string>();
             foreach (CalculationRequest request in run.Requests) { names.Add(Path.GetFileName(request.ModelPath)); }
@@ -490,9 +490,9 @@ namespace MelvaTix.WordAddIn
 
             // An empty path means an unsaved document. Two unsaved documents are never treated as
             // the same one.
-            string otherPath = BlockIndex.PathOf(one);
-            return otherPath.Length > 0 &&
-                   string.Equals(otherPath, BlockIndex.PathOf(other), StringComparison.OrdinalIgnoreCase);
+            string onePath = BlockIndex.PathOf(one);
+            return onePath.Length > 0 &&
+                   string.Equals(onePath, BlockIndex.PathOf(other), StringComparison.OrdinalIgnoreCase);
         }
 
         private IList<DocumentBlock> ShowActiveDocument()
