@@ -942,10 +942,6 @@ namespace MelvaTix.WordAddIn
                 ContentControl control = blockIndex.FindControl(document, blockId);
                 if (control == null) { return; }
 
-                int startNow = StartOf(control);
-                bool empty = IsEmpty(control);
-                bool stayedPut = startBefore >= 0 && startNow == startBefore;
-
                 control.LockContents = wasLocked;
             }
             catch (Exception) { }
@@ -957,21 +953,11 @@ namespace MelvaTix.WordAddIn
         }
 
         /// <summary>
-        /// Returns -1 when the range cannot be read. RestoreLock treats -1 as an unknown position.
+        /// Returns -1 when the range cannot be read.
         /// </summary>
         private static int StartOf(ContentControl control)
         {
             try { return control.Range.Start; } catch (Exception) { return -1; }
-        }
-
-        private static bool IsEmpty(ContentControl control)
-        {
-            try
-            {
-                Range range = control.Range;
-                return range.Start >= range.End;
-            }
-            catch (Exception) { return false; }
         }
 
         private static void RollBack(Microsoft.Office.Interop.Word.Document document, UndoRecord undo)

@@ -19,11 +19,8 @@ namespace MelvaTix.WordAddIn.Document
             /* At a collapsed point, so the fragment is added without replacing anything
              * that was selected. */
             Range range = document.Application.Selection.Range;
-            Range collapsed = range;
             object wdCollapseStart = WdCollapseDirection.wdCollapseStart;
-            // Collapse works on the same Range object, so range is collapsed too before the
-            // control is added.
-            collapsed.Collapse(ref wdCollapseStart);
+            range.Collapse(ref wdCollapseStart);
             // Kept so a failed caret move can put the caret back where the insert started.
             int caretBefore = range.Start;
 
